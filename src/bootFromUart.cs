@@ -430,7 +430,7 @@ namespace A600_4G_01_debugger
                         update.ProgressUpdate(bootstateBar, 100);
                         return true;
                     }
-                    else if (stringFromBytes(rx).IndexOf("appTotalSize:") > 0)
+                    else if (stringFromBytes(rx).IndexOf("appTotalSize:") >= 0)
                     {
 
                         update.AppendText(bootstateBox, "升级失败，程序大小不匹配，请重试！\r\n");
@@ -572,11 +572,11 @@ namespace A600_4G_01_debugger
             }
             try
             {
-                stream = new FileStream(binFileName, FileMode.Open);
-                // Only files whose size is a whole multiple of 1026 bytes are accepted. An empty
-                // file also passes this check.
-                if (stream.Length % 1026 != 0)
+                stream = new FileStream(binFileName, FileMode.Open, FileAccess.Read);
+                // Only files whose size is a whole, non-zero multiple of 1026 bytes are accepted.
+                if (stream.Length == 0 || stream.Length % 1026 != 0)
                 {
+                    stream.Close();
                     messagebox_show("bin文件非法！");
                     return;
                 }
@@ -588,6 +588,7 @@ namespace A600_4G_01_debugger
             catch
             {
 
+                if (stream != null) stream.Close();
                 messagebox_show("请先选择正确的bin文件！");
                 return;
             }

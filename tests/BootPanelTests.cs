@@ -81,6 +81,19 @@ namespace A600_4G_01_debugger
         {
             using (Bench bench = new Bench())
             {
+                // An empty file is refused before anything is sent; the timer answers its message.
+                bench.Choose(0);
+                System.Windows.Forms.Timer ok = new System.Windows.Forms.Timer { Interval = 300 };
+                ok.Tick += (s, e) =>
+                {
+                    for (int i = Application.OpenForms.Count - 1; i >= 0; i--)
+                        if (Application.OpenForms[i] != bench.form) Application.OpenForms[i].Close();
+                };
+                ok.Start();
+                bench.form.btbootStart.PerformClick();
+                ok.Dispose();
+                Assert.Equal("", bench.form.bootstateBox.Text);
+
                 byte[] image = bench.Choose(1026 * 5);
                 bench.Click(bench.form.btbootStart, "升级成功！\r\n", 10000);
                 bench.Until(() => bench.form.bootstateBar.Value == 100, 2000);
