@@ -13,8 +13,8 @@ namespace A600_4G_01_debugger
         public delegate void bootTxBytes_t(byte[] tx,int cnt);
         public delegate byte[] bootRxLine_t(string[] endflg,int outtime);
 
-        bootFromUart.bootTxBytes_t bootTxBytes;
-        bootFromUart.bootRxLine_t uartRxLine;
+        bootTxBytes_t bootTxBytes;
+        bootRxLine_t uartRxLine;
 
         UartControl uart = null;
 
@@ -62,8 +62,8 @@ namespace A600_4G_01_debugger
                             Button _btbootStop,
                             Button _btbootRunApp,
                             ProgressBar _bootstateBar,
-                            bootFromUart.bootTxBytes_t txbts,
-                            bootFromUart.bootRxLine_t rxline,
+                            bootTxBytes_t txbts,
+                            bootRxLine_t rxline,
                             UartControl _uart)
         {
 
