@@ -110,7 +110,7 @@ namespace A600_4G_01_debugger
         byte[] turnr_bits(byte r, byte[] data, ushort len)
         {
             if (len == 0) return data;
-            r %= (byte)8;
+            r %= 8;
             if (r == 0) return data;
 
             byte temp0 = data[len - 1];
@@ -132,7 +132,7 @@ namespace A600_4G_01_debugger
         byte[] turnl_bits(byte l, byte[] data, ushort len)
         {
             if (len == 0) return data;
-            l %= (byte)8;
+            l %= 8;
             if (l == 0) return data;
 
             byte temp0 = data[0];
@@ -172,7 +172,7 @@ namespace A600_4G_01_debugger
             byte kbot = key;
             byte l;
 
-            l = (byte)(key % (byte)8);
+            l = (byte)(key % 8);
 
             for (i = 0; i < len; i++) data[i] ^= 0x55;
             // Divides by 8 until the result is 7 or less, which leaves the key's top octal digit.
@@ -182,7 +182,7 @@ namespace A600_4G_01_debugger
             {
                 kbot /= 8;
             }
-            while (kbot > (byte)7);
+            while (kbot > 7);
 
             turnr_bits(kbot, data, len);
             turnr_bits(l, data, len);
@@ -203,7 +203,7 @@ namespace A600_4G_01_debugger
             // Packet layout: 2 start bytes, command 1, a random session key, a 32-byte code name
             // padded with zeros from offset 4, the total size as 4 little-endian bytes at 36, then
             // the CRC at 40. That makes 42 bytes in all.
-            searchPacket[cnt++] = (byte)START_BYTE0;
+            searchPacket[cnt++] = START_BYTE0;
             searchPacket[cnt++] = (byte)~START_BYTE0;
             searchPacket[cnt++] = 1;//命令字
 
@@ -237,7 +237,7 @@ namespace A600_4G_01_debugger
 
             boot_encrypt(START_PAK_KEY, searchPacket, cnt);
 
-            bootTxBytes(searchPacket, (int)cnt);
+            bootTxBytes(searchPacket, cnt);
 
             byte[] rx = uartRxLine(new string[] { "\r\n" }, 2000);
 
@@ -400,7 +400,7 @@ namespace A600_4G_01_debugger
                 // A valid chunk request is exactly 14 bytes: start bytes, command 3, then 4-byte
                 // offset and 2-byte length (both little-endian) at 4 to 9, a CRC at 10 and 11, and
                 // "\r\n".
-                if (rx[0] != START_BYTE0 || rx[1] != (byte)~START_BYTE0 || rx.Length != (14) || rx[2] != 3)
+                if (rx[0] != START_BYTE0 || rx[1] != (byte)~START_BYTE0 || rx.Length != 14 || rx[2] != 3)
                 {
                     if (stringFromBytes(rx).IndexOf("error search:") >= 0)
                     {
@@ -462,9 +462,9 @@ namespace A600_4G_01_debugger
                     appByte = rx[4];
 
 
-                    appByte |= (uint)((uint)rx[5] << 8);
-                    appByte |= (uint)((uint)rx[6] << 16);
-                    appByte |= (uint)((uint)rx[7] << 24);
+                    appByte |= (uint)rx[5] << 8;
+                    appByte |= (uint)rx[6] << 16;
+                    appByte |= (uint)rx[7] << 24;
 
                     // Offset and length are checked against totalSize before the copy, so
                     // bytesCopy never reads past the end of codeData. Length must be between 1 and
@@ -477,7 +477,7 @@ namespace A600_4G_01_debugger
                     }
 
                     appSize = rx[8];
-                    appSize |= (int)((int)rx[9] << 8);
+                    appSize |= rx[9] << 8;
                     if (appSize > MCU_FLASH_SECTOR_SIZE || appSize == 0)
                     {
 
