@@ -136,9 +136,7 @@ namespace A600_4G_01_debugger
             if (l == 0) return data;
 
             byte temp0 = data[0];
-            byte temp1, temp2 = data[0];
-
-            if (len > 1) temp2 = data[1];
+            byte temp1, temp2;
 
             for (int i = 0; i < len; i++)
             {
