@@ -369,8 +369,8 @@ namespace A600_4G_01_debugger
         {
 
 
-            ushort errorStCode;
-            ushort errorCrc=0;
+            ushort rxCrc;
+            ushort crc=0;
 			uint appStartTo=0;
 			int errorSame=0;
 
@@ -445,10 +445,10 @@ namespace A600_4G_01_debugger
 
                 else
                 {
-                    errorCrc = stringHandle.CRC16(rx, 10);
-                    errorStCode = (ushort)(rx[10] | (rx[11] << 8));
+                    crc = stringHandle.CRC16(rx, 10);
+                    rxCrc = (ushort)(rx[10] | (rx[11] << 8));
 
-                    if (errorStCode != errorCrc)
+                    if (rxCrc != crc)
                     {
 
                         bootTxString("NO");
@@ -525,9 +525,9 @@ namespace A600_4G_01_debugger
 
                     // The CRC covers the header and the payload, and is added before scrambling
                     // with the session key from device_search.
-                    errorCrc = stringHandle.CRC16(tx, (ushort)(appSize + 10));
-                    tx[appSize + 10] = (byte)errorCrc;
-                    tx[appSize + 11] = (byte)(errorCrc >> 8);
+                    crc = stringHandle.CRC16(tx, (ushort)(appSize + 10));
+                    tx[appSize + 10] = (byte)crc;
+                    tx[appSize + 11] = (byte)(crc >> 8);
 
                     boot_encrypt(key, tx, (ushort)(appSize + 12));
                     bootTxBytes(tx, appSize + 12);
