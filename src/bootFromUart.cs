@@ -173,9 +173,9 @@ namespace A600_4G_01_debugger
             l = (byte)(key % 8);
 
             for (i = 0; i < len; i++) data[i] ^= 0x55;
-            // Divides by 8 until the result is 7 or less, which leaves the key's top octal digit.
-            // Example: key 0x3f (63) becomes 7 and l becomes 7. Any key below 64 gives 0 after one
-            // pass, so only the key % 8 rotation has an effect.
+            // Divides by 8 at least once, until the result is 7 or less, which leaves the top octal
+            // digit of a key of 8 or more. Example: key 0x3f (63) becomes 7 and l becomes 7. Any key
+            // below 8 gives 0, so only the key % 8 rotation has an effect.
             do
             {
                 kbot /= 8;
@@ -591,7 +591,7 @@ namespace A600_4G_01_debugger
                 return;
             }
 
-            // The update runs on a background thread so the UI stays responsive. btbootStart_cbs
+            // The update runs on a worker thread so the UI stays responsive. btbootStart_cbs
             // and btbootStart_cbe are called on that thread, before and after the update.
             bootthread = new Thread(() =>
             {
